@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TelvaVel.Launcher;
+
+public partial class App : Application
+{
+}
