@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             {
                 FileName = exe,
                 WorkingDirectory = Path.GetDirectoryName(exe)!,
-                UseShellExecute = true,
+                UseShellExecute = false,
             };
             // Without a sign-in the client still starts, only without the token and username
             // variables.
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         // thread.
         var progress = new Progress<(double pct, string speed, string status)>(p =>
         {
-            ProgressBar.Value = p.pct;
+            ProgressBar.Value = p.pct * 100;
             TxtSpeed.Text = p.speed;
             TxtProgress.Text = p.status;
         });

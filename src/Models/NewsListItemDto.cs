@@ -1,0 +1,6 @@
+namespace TelvaVel.Launcher.Models;
+
+public sealed class NewsListItemDto
+{
+    public string Title { get; set; } = "";
+}
