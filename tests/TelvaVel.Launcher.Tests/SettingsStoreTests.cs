@@ -5,7 +5,11 @@ namespace TelvaVel.Launcher.Tests;
 
 public sealed class SettingsStoreTests
 {
-    public SettingsStoreTests() => File.Delete(SettingsStore.SettingsPath);
+    public SettingsStoreTests()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsStore.SettingsPath)!);
+        File.Delete(SettingsStore.SettingsPath);
+    }
 
     [Fact]
     public void SaveThenLoad_GivesTheValuesBack()
@@ -38,7 +42,6 @@ public sealed class SettingsStoreTests
     [Fact]
     public void Load_UnreadableFileGivesDefaultsWithInstallDir()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(SettingsStore.SettingsPath)!);
         File.WriteAllText(SettingsStore.SettingsPath, "{ not json");
 
         var s = SettingsStore.Load();
