@@ -75,12 +75,12 @@ public sealed class PatchService
             {
                 var h = await HashFileAsync(dest, ct);
                 // The hash is checked before the size, so a file of the wrong size is still read
-                // in full first.
+                // in full first. Size 0 means unknown, so only the hash counts.
                 if (!string.Equals(h, file.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     need = true;
                 }
-                else if (new FileInfo(dest).Length != file.Size)
+                else if (file.Size > 0 && new FileInfo(dest).Length != file.Size)
                 {
                     need = true;
                 }
@@ -101,7 +101,7 @@ public sealed class PatchService
         }
 
         // Files are queued but all declare size 0; a total of 1 avoids dividing by zero, and
-        // Math.Min below keeps the fraction at 1.0.
+        // Math.Min below keeps the fraction at most 1.0.
         if (totalBytes == 0)
         {
             totalBytes = 1;
@@ -114,7 +114,7 @@ public sealed class PatchService
             ct.ThrowIfCancellationRequested();
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             var dl = CombineUrl(manifest.BaseUrl, file.Path);
-            progress.Report((doneBytes / (double)totalBytes, FormatSpeed(doneBytes, sw.Elapsed), "Downloading " + file.Path));
+            progress.Report((Math.Min(1.0, doneBytes / (double)totalBytes), FormatSpeed(doneBytes, sw.Elapsed), "Downloading " + file.Path));
             LauncherLog.Write($"GET {dl} -> {dest}");
             await using var respStream = await _http.GetStreamAsync(dl, ct);
             // FileMode.Create truncates any old copy, so a failed download leaves a partial file

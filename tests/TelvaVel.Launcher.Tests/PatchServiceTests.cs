@@ -64,6 +64,17 @@ public sealed class PatchServiceTests : IDisposable, IProgress<(double Fraction,
     }
 
     [Fact]
+    public async Task Sync_UnknownSizeAndMatchingLocalFile_DownloadsNothingTheSecondTime()
+    {
+        _manifestFiles.ForEach(f => f.Size = 0);
+        await SyncAsync(forceRecheck: false);
+
+        await SyncAsync(forceRecheck: false);
+
+        Assert.Equal(2, Downloads);
+    }
+
+    [Fact]
     public async Task Sync_FetchesChangedLocalFileAgain()
     {
         await SyncAsync(forceRecheck: false);
