@@ -215,9 +215,9 @@ public partial class MainWindow : Window
 
         // Progress captures the UI context here, so the callbacks update controls on the UI
         // thread.
-        var progress = new Progress<(double pct, string speed, string status)>(p =>
+        var progress = new Progress<(double fraction, string speed, string status)>(p =>
         {
-            ProgressBar.Value = p.pct * 100;
+            ProgressBar.Value = p.fraction * 100;
             TxtSpeed.Text = p.speed;
             TxtProgress.Text = p.status;
         });
