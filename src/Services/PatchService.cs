@@ -148,11 +148,11 @@ public sealed class PatchService
                 throw new InvalidOperationException($"SHA256 mismatch for {file.Path}: expected {file.Sha256}, got {actual}");
             }
 
-            var ext = new FileInfo(dest).Length;
+            var actualSize = new FileInfo(dest).Length;
             // Size 0 means unknown, so the size check is skipped and only the hash counts.
-            if (file.Size > 0 && ext != file.Size)
+            if (file.Size > 0 && actualSize != file.Size)
             {
-                throw new InvalidOperationException($"Size mismatch for {file.Path}: expected {file.Size}, got {ext}");
+                throw new InvalidOperationException($"Size mismatch for {file.Path}: expected {file.Size}, got {actualSize}");
             }
         }
 
